@@ -62,12 +62,12 @@ namespace MymAcolyte
 
         private static void LoadMaterialsWithReplacedShader(string shaderPath, params string[] materialPaths)
         {
-            var roShader = Addressables.LoadAssetAsync<Shader>(shaderPath).WaitForCompletion();
+            var rorShader = Addressables.LoadAssetAsync<Shader>(shaderPath).WaitForCompletion();
 
             foreach (var materialPath in materialPaths)
             {
                 var material = assetBundle.LoadAsset<Material>(materialPath);
-                material.shader = roShader;
+                material.shader = rorShader;
                 materialsWithRoRShader.Add(material);
             }
         }
